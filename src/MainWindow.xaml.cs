@@ -1,6 +1,5 @@
 using System;
 using com_management;
-using Modbus.Data;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO.Ports;

@@ -232,9 +232,10 @@ namespace WF522x_ConfigTool
                     // shown in BaudSelector.
                     _wf522x.Connect(selected.PortName, 115200, Parity.None, 8, StopBits.One);
                 }
-                catch (InvalidOperationException ioe)
+                catch (Exception ioe)
                 {
-                    // Already avertised in Connect function. Sth wrong in the Connect.
+                    // Already connected, or the port could not be opened (in use by another
+                    // program, or unplugged): the window stays disconnected.
                     return;
                 }
                 // Selectors are filled after Connect and before ReadDeviceInformation. SetCOMData
@@ -243,6 +244,11 @@ namespace WF522x_ConfigTool
                 PopulateBaudSelector();
                 PopulateADCModeSelector();
                 ReadDeviceInformation();
+
+                // A block that could not be read has disconnected the driver, and the window
+                // stays disconnected.
+                if (!_wf522x.IsConnected)
+                    return;
 
                 saveButton.IsEnabled = true;
                 refreshButton.IsEnabled = true;
@@ -260,6 +266,16 @@ namespace WF522x_ConfigTool
             }
 
             ReadDeviceInformation();
+
+            // A block that could not be read has disconnected the driver, so the window drops
+            // back to its disconnected state.
+            if (!_wf522x.IsConnected)
+            {
+                saveButton.IsEnabled = false;
+                refreshButton.IsEnabled = false;
+                PortComboBox.IsEnabled = true;
+                ConnectButton.Content = "Connect";
+            }
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs e)
@@ -300,6 +316,7 @@ namespace WF522x_ConfigTool
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Could not save configuration!");
                 try
                 {
                     // If the save flag fails, this runs the connect toggle. When the driver still
@@ -313,7 +330,7 @@ namespace WF522x_ConfigTool
                 return;
             }
 
-            // Only the controls are reset here; no Disconnect call is made on this path.
+            // WriteSaveFlag has already disconnected the driver; only the controls are reset here.
             saveButton.IsEnabled = false;
             refreshButton.IsEnabled = false;
             PortComboBox.IsEnabled = true;
@@ -414,13 +431,14 @@ namespace WF522x_ConfigTool
             // ***************************************** Communication data *****************************************
             try
             {
-                // Each later block returns on failure, so the sections below keep whatever values
-                // they showed before.
+                // A later block that fails disconnects as well, so Save never writes back values
+                // that were not read from the device.
                 COMSettings comData = _wf522x.ReadComData(5035, 42);
                 SetCOMData(comData, prodData.HWProdNbr);
             }
             catch (Exception ex)
             {
+                _wf522x.Disconnect();
                 return;
             }
 
@@ -433,6 +451,7 @@ namespace WF522x_ConfigTool
             }
             catch (Exception ex)
             {
+                _wf522x.Disconnect();
                 return;
             }
 
@@ -445,6 +464,7 @@ namespace WF522x_ConfigTool
             }
             catch (Exception ex)
             {
+                _wf522x.Disconnect();
             }
         }
 

@@ -156,13 +156,14 @@ namespace WF522x_ConfigTool
             {
                 _modbusMaster?.WriteSingleCoil(_slaveId, 667, true);
                 // Disconnects right after the save coil is written, so the driver must be
-                // reconnected before further reads or writes; any failure, including in
-                // Disconnect, is swallowed.
+                // reconnected before further reads or writes. A failed save coil reaches the
+                // caller with the link still open, so the caller knows nothing was saved and
+                // disconnects itself.
                 Disconnect();
             }
             catch (Exception)
             {
-                
+                throw;
             }
         }
 

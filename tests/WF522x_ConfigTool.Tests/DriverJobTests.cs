@@ -124,6 +124,12 @@ namespace WF522x_ConfigTool.Tests
             Assert.Equal(new ushort[] { 1, 1, 1 }, rtdData.rtdMode);
             ModuleSettings modSettings = _driver.ReadModuleData(5105, 2);
             Assert.Equal((7, 3), (modSettings.UsedModules, modSettings.ADCMode));
+
+            // A save coil that the device does not answer is no success: the caller is told, and
+            // the link stays open for it to close.
+            _device.Dispose();
+            Assert.Throws<TimeoutException>(() => _driver.WriteSaveFlag());
+            Assert.True(_driver.IsConnected);
         }
 
         /// <summary>

@@ -394,14 +394,14 @@ namespace WF522x_ConfigTool
 
         private void PopulateADCModeSelector()
         {
-            var baudList = new List<ADCModeItem>
+            var adcModeList = new List<ADCModeItem>
             {
                 new ADCModeItem { DisplayName = "Filtered",     Value = 3 },
                 new ADCModeItem { DisplayName = "Normal",       Value = 2 },
                 new ADCModeItem { DisplayName = "Fast",         Value = 1 }
             };
 
-            ADCModeSelector.ItemsSource = baudList;
+            ADCModeSelector.ItemsSource = adcModeList;
             ADCModeSelector.DisplayMemberPath = "DisplayName";
             ADCModeSelector.SelectedIndex = 0; // Filtered as default visual setting.
         }

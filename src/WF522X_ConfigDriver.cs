@@ -119,9 +119,9 @@ namespace WF522x_ConfigTool
             ushort[] buffer = _modbusMaster!.ReadHoldingRegisters(_slaveId, startAddress, count);
 
             byte[] bytes = UShortArrayToByteArray(buffer);
-            RTDData comData = RTDData.FromBytes(bytes);
+            RTDData rtdData = RTDData.FromBytes(bytes);
 
-            return comData;
+            return rtdData;
         }
 
         public void WriteRTDData(RTDData rtdData)
@@ -137,9 +137,9 @@ namespace WF522x_ConfigTool
             ushort[] buffer = _modbusMaster!.ReadHoldingRegisters(_slaveId, startAddress, count);
             
             byte[] bytes = UShortArrayToByteArray(buffer);
-            ModuleSettings comData = ModuleSettings.FromBytes(bytes);
+            ModuleSettings modSettings = ModuleSettings.FromBytes(bytes);
 
-            return comData;
+            return modSettings;
         }
 
         public void WriteModuleData(ModuleSettings modSettings)

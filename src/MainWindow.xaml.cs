@@ -552,7 +552,7 @@ namespace WF522x_ConfigTool
             {
                 Bus     = Convert.ToUInt32(BusSelector.SelectedValue ?? 0),
                 DHCP    = (uint)((DHCPEnable.IsChecked ?? false) ? 1 : 0),
-                Port    = (uint)(uint.TryParse(TCPPort.Text, out uint port) ? port : 0),
+                Port    = uint.TryParse(TCPPort.Text, out uint port) ? port : 0,
                 Baud    = Baud,
                 IP      = TCPIP.Text,
                 SSID    = WiFiSSID.Text,
